@@ -43,7 +43,7 @@ namespace TALDARIO.PostalInventory.Installer
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate (Object state) {
                     try
                     {
-                        string url = "http://localhost:5173/api/send-otp";
+                        string url = Environment.GetEnvironmentVariable("OTP_API_URL") ?? "http://localhost:5173/api/send-otp";
                         var payload = new System.Collections.Generic.Dictionary<string, string> {
                             { "email", targetEmail },
                             { "otp", currentOtp },
@@ -73,7 +73,7 @@ namespace TALDARIO.PostalInventory.Installer
                 
                 string logPath = System.IO.Path.Combine(baseDir, "otp_outbox.log");
                 string logEntry = string.Format("[{0}] OTP Dispatched: Office='{1}', Email='{2}', OTP='{3}'\r\n", 
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), officeName, targetEmail, currentOtp);
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), officeName, targetEmail, new string('*', currentOtp.Length));
                 System.IO.File.AppendAllText(logPath, logEntry);
             }
             catch {}

@@ -80,7 +80,24 @@ namespace TALDARIO.PostalInventory.Installer.Tests
             Assert.Equal(Office, sent["officeName"]);
             Assert.Matches("^[0-9]{6}$", sent["otp"]);
             string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TALDARIO", "PostalInventory", "otp_outbox.log");
-            Assert.Contains(string.Format("Office='{0}', Email='{1}', OTP='{2}'", Office, Email, sent["otp"]), File.ReadAllLines(log).Last());
+            Assert.Contains(string.Format("Office='{0}', Email='{1}', OTP='******'", Office, Email), File.ReadAllLines(log).Last());
+            // OTP_API_URL points the dispatch at another backend.
+            backend.Stop();
+            backend.Prefixes.Clear();
+            backend.Prefixes.Add("http://localhost:5174/mail/");
+            backend.Start();
+            Environment.SetEnvironmentVariable("OTP_API_URL", "http://localhost:5174/mail/send-otp");
+            try
+            {
+                using (new OtpVerificationForm(Email, Office))
+                {
+                    Assert.Equal(Email, NextDispatch()["email"]);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OTP_API_URL", null);
+            }
         }
 
         [Fact]
